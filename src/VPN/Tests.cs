@@ -25,6 +25,7 @@ namespace SolriRix {
                 Assert(!Data.CanUser(mod, approved, "disable") && Data.CanUser(owner, approved, "disable"), "disable owner only");
                 Assert(!Data.CanUser(owner, disabled, "approve") && !Data.CanUser(owner, disabled, "revoke"), "disabled account immutable");
                 Assert(!Data.CanUser(mod, owner, "revoke") && !Data.CanUser(mod, mod, "rotate"), "protected roles and self");
+                Assert(!Data.CanUser(mod, approved, "approve") && !Data.CanUser(mod, pending, "revoke") && !Data.CanUser(null, pending, "approve"), "status rules and null actor");
                 Assert(!Data.IsModerator(approved) && Data.IsModerator(mod), "ordinary account excluded");
                 Assert(Data.Bytes(new Dictionary<string, object>{{"bytes", "9223372036854775807"}}, "bytes") == long.MaxValue, "64bit counters exact");
                 Assert(Data.Size(1500000000m) == "1,5 ГБ", "traffic unit formatting");
@@ -46,7 +47,7 @@ namespace SolriRix {
             bool headers = true;
             Task server = Task.Run(delegate {
                 try {
-                    while (countRequests < 7) {
+                    while (countRequests < 10) {
                         using (TcpClient client = listener.AcceptTcpClient())
                         using (NetworkStream s = client.GetStream())
                         using (var reader = new System.IO.StreamReader(s, System.Text.Encoding.UTF8, false, 8192, true)) {
@@ -63,6 +64,8 @@ namespace SolriRix {
                             countRequests++;
                             string path = first[1], status = "200 OK", json = "{}", extra = "";
                             if (path.EndsWith("session")) { json = "{\"user\":null,\"csrf\":\"csrf-test\"}"; extra = "Set-Cookie: testsession=abc; Path=/\r\n"; }
+                            else if (path.EndsWith("login") && new string(body).Contains("mod@")) json = "{\"user\":{\"id\":\"m\",\"role\":\"moderator\",\"status\":\"approved\"},\"csrf\":\"csrf-authenticated\"}";
+                            else if (path.EndsWith("stats")) json = "{\"users\":[{\"id\":\"a\",\"uploadBytes\":\"9223372036854775807\"},{\"id\":\"b\"}]}";
                             else if (path.EndsWith("login")) {
                                 headers = received.ContainsKey("Origin") && received["Origin"] == "http://127.0.0.1:" + port && received.ContainsKey("X-CSRF-Token") && received["X-CSRF-Token"] == "csrf-test" && received.ContainsKey("Cookie") && received["Cookie"].Contains("testsession=abc");
                                 json = "{\"user\":{\"id\":\"u\",\"role\":\"user\",\"status\":\"approved\"},\"csrf\":\"csrf-authenticated\"}";
@@ -86,6 +89,9 @@ namespace SolriRix {
                 catch (ApiFailure failure) { rejected = failure.Status == 403; }
                 Assert(rejected, "ordinary user login rejected and logged out");
                 Assert(headers, "cookie Origin CSRF wire contract");
+                Assert(Data.S(await api.Login("mod@example.com", "not-a-real-password"), "role", "") == "moderator", "moderator login returns user");
+                var stats = Data.List(await api.Request("stats"), "users");
+                Assert(stats.Count == 2 && Data.Bytes(stats[0], "uploadBytes") == long.MaxValue && Data.Bytes(stats[1], "uploadBytes") == 0, "nested list with 64bit string counters");
                 bool redirected = false;
                 try { await api.Request("redirect"); }
                 catch (ApiFailure failure) { redirected = failure.Status == 302; }
