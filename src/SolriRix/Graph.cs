@@ -17,7 +17,7 @@ namespace SolriRix {
             if(!Available||Daily.Count==0){TextRenderer.DrawText(e.Graphics,"Статистика пока недоступна",Font,new Rectangle(0,70,Width,Height-70),muted,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);return;}
             var r=new Rectangle(79,88,Math.Max(40,Width-109),Math.Max(40,Height-125)); decimal max=1; foreach(var p in Daily) max=Math.Max(max,Data.Bytes(p,"uploadBytes")+Data.Bytes(p,"downloadBytes"));
             using (var grid=new Pen(Color.FromArgb(47,51,70))) {
-                for(int i=0;i<4;i++){int y=r.Top+i*r.Height/3;e.Graphics.DrawLine(grid,r.Left,y,r.Right,y);TextRenderer.DrawText(e.Graphics,Data.Size(max*(3-i)/new decimal(3)),new Font("Segoe UI",8),new Rectangle(2,y-8,70,20),muted,TextFormatFlags.Right);}
+                for(int i=0;i<4;i++){int y=r.Top+i*r.Height/3;e.Graphics.DrawLine(grid,r.Left,y,r.Right,y);TextRenderer.DrawText(e.Graphics,Data.Size(max*(3-i)/3m),new Font("Segoe UI",8),new Rectangle(2,y-8,70,20),muted,TextFormatFlags.Right);}
             }
             var pts=new PointF[Daily.Count];
             for(int i=0;i<Daily.Count;i++){decimal v=Data.Bytes(Daily[i],"uploadBytes")+Data.Bytes(Daily[i],"downloadBytes");pts[i]=new PointF(r.Left+(Daily.Count==1?r.Width/2f:i*r.Width/(float)(Daily.Count-1)),r.Bottom-(float)(v/max)*r.Height);}

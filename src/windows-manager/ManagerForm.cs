@@ -48,7 +48,7 @@ namespace SolriRix
         protected override bool ShowWithoutActivation { get { return Program.Preview; } }
 
         Label L(string t, int x, int y, int w, int h, float size = 10f, FontStyle style = FontStyle.Regular, Color? color = null)
-        { var l=new Label{Text=t,Location=new Point(x,y),Size=new Size(w,h),Font=new Font("Segoe UI",size,style),ForeColor=color??Color.White}; return l; }
+        { return new Label{Text=t,Location=new Point(x,y),Size=new Size(w,h),Font=new Font("Segoe UI",size,style),ForeColor=color??Color.White}; }
         NiceButton B(string t, int x, int y, int w, Color? color = null) { return new NiceButton { Text = t, Location = new Point(x, y), Width = w, Fill = color ?? Color.FromArgb(116, 90, 247) }; }
         Panel P(int x, int y, int w, int h) { return new Panel { Location = new Point(x, y), Size = new Size(w, h), BackColor = card }; }
         void BuildLogin()
