@@ -96,7 +96,7 @@ namespace SolriRix
             approve = B("Одобрить / восстановить", 0, 455, 220); revoke = B("Приостановить", 232, 455, 170, Color.FromArgb(95, 48, 64)); rotate = B("Обновить профиль", 414, 455, 180, Color.FromArgb(39, 40, 61)); disable = B("Отключить аккаунт", 608, 455, 190, Color.FromArgb(95, 48, 64));
             foreach (var b in new[] { approve, revoke, rotate, disable }) { b.Anchor = AnchorStyles.Bottom | AnchorStyles.Left; userPanel.Controls.Add(b); }
             approve.Click += async (s, e) => await UserAction("approve"); revoke.Click += async (s, e) => await UserAction("revoke"); rotate.Click += async (s, e) => await UserAction("rotate"); disable.Click += async (s, e) => await UserAction("disable");
-            var ucolNote = L("Обновление профиля заменяет старую ссылку. Пароли пользователей здесь недоступны.", 0, 510, 1010, 28, 9f, FontStyle.Regular, muted); ucolNote.Anchor = AnchorStyles.Bottom | AnchorStyles.Left; userPanel.Controls.Add(ucolNote);
+            var userNote = L("Обновление профиля заменяет старую ссылку. Пароли пользователей здесь недоступны.", 0, 510, 1010, 28, 9f, FontStyle.Regular, muted); userNote.Anchor = AnchorStyles.Bottom | AnchorStyles.Left; userPanel.Controls.Add(userNote);
 
             linkPanel = new Panel { Location = new Point(0, 62), Size = new Size(1024, 545), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, Visible = false }; dashboard.Controls.Add(linkPanel);
             linkPanel.Controls.Add(L("Личные подключения без регистрации", 0, 0, 950, 34, 17f, FontStyle.Bold));
@@ -205,8 +205,8 @@ namespace SolriRix
         void Actions()
         {
             if (approve == null || directApprove == null) return;
-            var selec=Selected(userGrid); var dlink=Selected(linkGrid);
-            approve.Enabled = !busy && Data.CanUser(actor, selec, "approve"); revoke.Enabled = !busy && Data.CanUser(actor, selec, "revoke"); rotate.Enabled = !busy && Data.CanUser(actor, selec, "rotate"); disable.Visible = Data.S(actor,"role","")=="owner"; disable.Enabled = !busy && Data.CanUser(actor, selec, "disable");
+            var user=Selected(userGrid); var dlink=Selected(linkGrid);
+            approve.Enabled = !busy && Data.CanUser(actor, user, "approve"); revoke.Enabled = !busy && Data.CanUser(actor, user, "revoke"); rotate.Enabled = !busy && Data.CanUser(actor, user, "rotate"); disable.Visible = Data.S(actor,"role","")=="owner"; disable.Enabled = !busy && Data.CanUser(actor, user, "disable");
             bool active = dlink != null && Data.S(dlink, "status", "") == "approved"; copy.Enabled = (!busy && Data.IsModerator(actor)) && active; directRevoke.Enabled = (!busy && Data.IsModerator(actor)) && active; directRotate.Enabled = (!busy && Data.IsModerator(actor)) && active;
             directApprove.Enabled = !busy && Data.IsModerator(actor) && dlink != null && Data.S(dlink, "status", "") == "revoked";
         }
